@@ -975,9 +975,13 @@ namespace VelteZo
 
                     writer.Close();
                     user.LoginResult _newret = _ret as user.LoginResult;
+                    if (_newret == null)
+                    {
+                        result.Success = false;
+                        result.Reason = _ret as string;
+                        return result;
+                    }
 
-                    // Unlike the other calls, a failed or unexpected reply is not wrapped in a
-                    // failed LoginResult. Callers receive null.
                     return _newret;
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -98,8 +99,25 @@ namespace VelteZo
                 if (node == null)
                     return text;
 
-                XmlSerializer serializer = new XmlSerializer(type, new XmlRootAttribute(resultName) { Namespace = Namespace });
-                return serializer.Deserialize(new XmlNodeReader(node));
+                return Serializer(type, resultName).Deserialize(new XmlNodeReader(node));
+            }
+        }
+
+        /// <summary>
+        /// XmlSerializer reads the configuration while it builds a serializer, which fails under
+        /// Mono while a request context made by hand is current; it is built outside it.
+        /// </summary>
+        private static XmlSerializer Serializer(Type type, string resultName)
+        {
+            HttpContext context = HttpContext.Current;
+            HttpContext.Current = null;
+            try
+            {
+                return new XmlSerializer(type, new XmlRootAttribute(resultName) { Namespace = Namespace });
+            }
+            finally
+            {
+                HttpContext.Current = context;
             }
         }
 
