@@ -156,7 +156,8 @@ namespace UserMgmtLib.Tests
             LoginResult unknown = admin.User_GetUserById(Guid.NewGuid().ToString());
             Assert.False(unknown.Success);
             Assert.Contains("unknown account", unknown.Reason);
-            Assert.False(Service.Client().User_GetUserById(adminLogin.User.UserId.ToString()).Success);
+            // A reply that is no result, here the 404 of an unknown operation, is a failed result.
+            Assert.False(new VelteZo.UserMgmtLib("http://localhost:8080/none/").User_GetUserById(adminLogin.User.UserId.ToString()).Success);
         }
 
         [Fact]
