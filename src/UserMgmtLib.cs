@@ -2425,7 +2425,7 @@ namespace VelteZo
                 if (billingInfo == null)
                     return false;
 
-                user.PaymentInfo G1 = user.Common.GetPaymentInfo(ProductEdition.Prem, Gcd_AcademicPrice, UserPlan, false, false, false, 0);
+                user.PaymentInfo G1 = user.Common.GetPaymentInfo(ProductEdition.Prem, Gcd_AcademicPrice, UserPlan, false, true, false, 0);
                 // No optional charge is made on this upgrade, because a zero amount skips the
                 // optional transaction in UpdateBillingPlan. The recurring amount becomes the
                 // premium yearly price for the current UserPlan.
