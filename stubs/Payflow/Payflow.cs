@@ -23,12 +23,10 @@ namespace PayPal.Payments.DataObjects
     public class Currency
     {
         public decimal Amount;
-        public string CurrencyCode;
 
         public Currency(decimal Amount, string CurrencyCode)
         {
             this.Amount = Amount;
-            this.CurrencyCode = CurrencyCode;
         }
     }
 
