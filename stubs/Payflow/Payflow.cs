@@ -104,14 +104,7 @@ namespace PayPal.Payments.Transactions
             }
 
             change(profile);
-            response.RecurringResponse = new RecurringResponse
-            {
-                NextPayment = profile.NextPayment,
-                Amt = profile.Amt,
-                Status = profile.Status,
-                PayPeriod = profile.PayPeriod,
-                ProfileName = profile.ProfileName
-            };
+            response.RecurringResponse = profile;
             return response;
         }
     }
