@@ -2232,9 +2232,9 @@ namespace VelteZo
 	        RecInfo.Term = 99;
 
             PayPal.Payments.DataObjects.Invoice Inv = new PayPal.Payments.DataObjects.Invoice();
-            // The recurring amount is converted from double to decimal without rounding. Callers
-            // pass values such as 2 × 4.99 + amount unrounded.
-            PayPal.Payments.DataObjects.Currency Amt = new PayPal.Payments.DataObjects.Currency((decimal)RecurringAmt, "USD");
+            // The recurring amount is rounded to cents, as callers pass values such as 2 × 4.99 ×
+            // 12 × 0.9 + amount unrounded.
+            PayPal.Payments.DataObjects.Currency Amt = new PayPal.Payments.DataObjects.Currency(decimal.Round((decimal)RecurringAmt, 2), "USD");
             Inv.Amt = Amt;     
 
             // The optional one-time sale ("S") is sent only for a positive amount, rounded to

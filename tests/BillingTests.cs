@@ -80,7 +80,7 @@ namespace UserMgmtLib.Tests
 
             Assert.True(admin.UpgradeToPremium());
             RecurringResponse profile = RecurringProfiles.Held[id];
-            Assert.Equal(3 * 9.99 * 12 * 0.9, Number(profile.Amt), 3);
+            Assert.Equal("323.68", profile.Amt);
             Assert.Equal(new[] { "YEAR", DateTime.Now.AddYears(1).ToString("MMddyyyy") }, new[] { profile.PayPeriod, profile.NextPayment });
             Assert.Equal(3 * 9.99 * 12 * 0.9, Number(admin.User_GetAcctInfoMeta("RecurringAmount")), 3);
             Assert.Equal(new[] { "3", "Prem", "Prof", "30", "YEAR" },
@@ -125,7 +125,7 @@ namespace UserMgmtLib.Tests
             VelteZo.UserMgmtLib admin = Service.Admin(out login, info.ToArray());
 
             Assert.Equal(5, admin.UpgradeUserPlan(2));
-            Assert.Equal(recurring, Number(RecurringProfiles.Held[id].Amt), 3);
+            Assert.Equal(Math.Round(recurring, 2), Number(RecurringProfiles.Held[id].Amt), 3);
             Assert.Equal(sale, (double)Sales(id).DefaultIfEmpty().Single(), 2);
             Assert.Equal(recurring, Number(admin.User_GetAcctInfoMeta("RecurringAmount")), 3);
             Assert.Equal(new[] { "5", storagePlan.ToString() }, new[] { admin.User_GetAcctInfoMeta("UserPlan"), admin.User_GetAcctInfoMeta("StoragePlan") });
@@ -153,7 +153,7 @@ namespace UserMgmtLib.Tests
             VelteZo.UserMgmtLib admin = Service.Admin(out login, "StoragePlan", "30", "BYOC", byoc, "PaypalProfileId", id);
 
             Assert.Equal(storagePlan, admin.UpgradeStoragePlan(2));
-            Assert.Equal(recurring, Number(RecurringProfiles.Held[id].Amt), 3);
+            Assert.Equal(Math.Round(recurring, 2), Number(RecurringProfiles.Held[id].Amt), 3);
             Assert.Empty(Sales(id));
         }
     }
