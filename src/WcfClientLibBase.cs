@@ -58,7 +58,9 @@ namespace VelteZo
 
         protected void HttpAsyncPost(string url, string message)
         {
-            HttpWebRequest request = Send(url, message);
+            HttpWebRequest request;
+            try { request = Send(url, message); }
+            catch (WebException) { return; }
             request.BeginGetResponse(ar =>
             {
                 try { request.EndGetResponse(ar).Close(); }

@@ -100,6 +100,7 @@ namespace UserMgmtLib.Tests
             user.User_ReportDirChange("/docs");
             Assert.Equal(130, admin.User_GetStorageQuota(login.User.UserId.ToString()).Used);
             Assert.False(Service.Client().User_ReportChange(true, "/a.txt", 0, 1).Success);
+            new VelteZo.UserMgmtLib("http://localhost:1/rest/").User_ReportDirChange("/docs");
         }
     }
 }
